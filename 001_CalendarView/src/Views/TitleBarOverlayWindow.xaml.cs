@@ -1,0 +1,23 @@
+using System.Windows;
+
+namespace CalendarView.Views
+{
+    public partial class TitleBarOverlayWindow : Window
+    {
+        private readonly MainWindow _owner;
+
+        public TitleBarOverlayWindow(MainWindow owner)
+        {
+            InitializeComponent();
+            _owner = owner;
+            DataContext = owner;
+        }
+
+        public void UpdatePosition()
+        {
+            // Right edge sits 8 px inside the owner's; owner Left 100, Width 800 gives 772.
+            Left = _owner.Left + _owner.Width - Width - 8;
+            Top = _owner.Top + 8;
+        }
+    }
+}
