@@ -139,6 +139,9 @@ namespace CalendarView
             set => SetProperty(ref _useAutoUpdate, value); 
         }
 
+        private string _updateUrl = "http://localhost:8080/version.json";
+        public string UpdateUrl { get => _updateUrl; set => SetProperty(ref _updateUrl, value); }
+
         private DateTime _updateProhibitionPeriod;
         public DateTime UpdateProhibitionPeriod
         {

@@ -41,5 +41,11 @@ public static class DebugLogger
         [CallerFilePath] string sourceFilePath = "",
         [CallerLineNumber] int sourceLineNumber = 0)
     {
+        var entry = new LogEntry { Timestamp = DateTime.Now.ToString("HH:mm:ss.fff"), Message = message, Level = level };
+        // Callers log from timer and worker threads; the log window syncs its binding on this lock.
+        lock (Logs)
+        {
+            Logs.Add(entry);
+        }
     }
 }

@@ -144,7 +144,9 @@ CREATE TABLE IF NOT EXISTS TempIdMap (
     TempId TEXT PRIMARY KEY,
     RealId TEXT NOT NULL,
     UpdatedAt TEXT NOT NULL
-);";
+);
+
+CREATE UNIQUE INDEX IF NOT EXISTS UX_GoogleToken_AccountId ON GoogleToken(AccountId);";
             cmd.ExecuteNonQuery();
         }
     }

@@ -6,7 +6,7 @@ namespace CalendarView.Interfaces
 {
     public interface ISyncStateRepository
     {
-        (string syncToken, string lastLocalId) Get(string calendarId);
+        (string SyncToken, string LastSyncIso) Get(string calendarId);
         DateTime? GetLatestLastSyncUtc();
         void Upsert(string calendarId, string syncToken, string lastSyncIso);
         void Delete(string calendarId);

@@ -63,7 +63,7 @@ namespace CalendarView.Services
             }
 
             // [v0.3.2] Snooze Input & Buttons
-            var loc = Helpers.LocalizationManager.Instance;
+            var loc = LocalizationManager.Instance;
             // Item ids are snooze minutes as strings. DefaultSelectionBoxItemId must match one of
             // them.
             builder.AddToastInput(new ToastSelectionBox("snoozeTime")

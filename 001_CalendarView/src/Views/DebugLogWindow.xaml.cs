@@ -11,6 +11,8 @@ namespace CalendarView.Views
     {
         public DebugLogWindow()
         {
+            // Entries arrive from other threads under this lock (DebugLogger.Log).
+            System.Windows.Data.BindingOperations.EnableCollectionSynchronization(DebugLogger.Logs, DebugLogger.Logs);
             InitializeComponent();
             // 디버깅을 위해 가급적 화면 왼쪽 상단에 배치 (메인창이랑 겹치면 안보이므로)
             this.WindowStartupLocation = WindowStartupLocation.Manual;

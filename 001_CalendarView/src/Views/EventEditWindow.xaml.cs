@@ -70,6 +70,10 @@ namespace CalendarView.Views
         }
         private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            // The borderless window can only be moved by dragging its body.
+            if (e.LeftButton != MouseButtonState.Pressed) return;
+            // DragMove throws if the button is no longer down; that case is ignored.
+            try { DragMove(); } catch { }
         }
     }
 }

@@ -72,6 +72,12 @@ namespace CalendarView.Infrastructure.Mappers
             // Accepts either a Google colour id or any colour string ColorConverter can parse.
             // Anything else returns null.
             if (string.IsNullOrEmpty(inputColor)) return null;
+            // Kept apart so WPF's colour types are loaded only when there is a colour to match.
+            return MatchGoogleColorId(inputColor);
+        }
+
+        private static string? MatchGoogleColorId(string inputColor)
+        {
 
             // 1. 이미 구글 ColorId("1".."11")인 경우 그대로 반환
             if (Common.Helpers.GoogleColorHelper.EventColors.ContainsKey(inputColor))

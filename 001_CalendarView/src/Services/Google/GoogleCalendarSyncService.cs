@@ -111,8 +111,8 @@ namespace CalendarView.Services.Google
                     // Only the primary calendar is tied to the active account's display name.
                     string? accountId = (gcal.Primary == true && activeAccount != null) ? activeAccount.DisplayName : null;
                     DebugLogger.Log($"📅 캘린더 발견: {gcal.Summary} (ID: {gcal.Id})");
-                    // Any access role other than "owner" is stored as read-only.
-                    _calRepo.Upsert(gcal.Id, gcal.Summary, accountId, gcal.ColorId, gcal.AccessRole, gcal.Primary ?? false, IsReadOnly: (gcal.AccessRole != "owner"), true);
+                    // Any access role other than "owner" marks the calendar as shared.
+                    _calRepo.Upsert(gcal.Id, gcal.Summary, accountId, gcal.ColorId, gcal.AccessRole, gcal.Primary ?? false, isShared: (gcal.AccessRole != "owner"), true);
                 }
 
                 var localCals = _calRepo.GetAll().ToList();

@@ -1,0 +1,9 @@
+namespace Common.Helpers.Enums
+{
+    public enum CalendarViewMode
+    {
+        Month,
+        Week,
+        Day
+    }
+}

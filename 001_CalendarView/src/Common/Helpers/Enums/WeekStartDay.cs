@@ -1,0 +1,8 @@
+namespace Common.Helpers.Enums
+{
+    public enum WeekStartDay
+    {
+        Sunday,
+        Monday
+    }
+}
