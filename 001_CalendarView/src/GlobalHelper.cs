@@ -37,9 +37,8 @@ namespace CalendarView
         }
     }
 
+    /// <summary>An entry of MySetting.PatchNotes; nothing reads its contents yet.</summary>
     public class PatchNote
     {
-        public string Version { get; set; } = "";
-        public string Note { get; set; } = "";
     }
 }

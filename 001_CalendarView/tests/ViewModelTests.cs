@@ -65,9 +65,8 @@ public class ViewModelTests
             LanguageService.ChangeLanguage("en-US");
             var english = (day.LunarText, loc.SyncButton_Idle);
 
-            Assert.Equal((1, 1), (day.LunarMonth, day.LunarDay));
-            Assert.Contains("1", korean.LunarText);
-            Assert.NotEqual(korean, english);
+            Assert.Equal(("음 1.1", "동기화"), korean);
+            Assert.Equal(("L 1/1", "Sync"), english);
             Assert.Equal(2, changed.Count);
         }
         finally
