@@ -32,10 +32,14 @@ namespace CalendarView
 {
     public partial class MainWindow : Window
     {
-        private static readonly string[] DayNames = { "일", "월", "화", "수", "목", "금", "토" };
+        // The current UI culture's names (ko-KR: 일 … 토), read again on each header update.
+        private static string[] DayNames => CultureInfo.CurrentUICulture.DateTimeFormat.AbbreviatedDayNames;
 
         /// <summary>An event chip's background: values are the event and its day cell.</summary>
         public static readonly IMultiValueConverter EventBrushConverter = new EventBrushMultiConverter();
+
+        /// <summary>A summary group's background: values are its date and Calendar.HighlightedDate.</summary>
+        public static readonly IMultiValueConverter HighlightBrushConverter = new HighlightBrushMultiConverter();
 
         /// <summary>A size level (1–5) to a font size: ConverterParameter + level * 1.5.</summary>
         public static readonly IValueConverter LevelToFontSizeConverter = new LevelToFontSize();
@@ -121,6 +125,7 @@ namespace CalendarView
             Calendar.ShowLunar = s.ShowLunar;
             Calendar.DimPastEvents = s.DimPastEvents;
             Calendar.IsAutoStart = s.AutoStart;
+            Calendar.ChangeStartDay(s.StartDay);
         }
 
         public void SaveOption()
@@ -148,6 +153,7 @@ namespace CalendarView
             s.ShowLunar = Calendar.ShowLunar;
             s.DimPastEvents = Calendar.DimPastEvents;
             s.AutoStart = Calendar.IsAutoStart;
+            s.StartDay = Calendar.StartDay;
             s.Language = LanguageService.CurrentLanguage;
 
             try
@@ -326,6 +332,8 @@ namespace CalendarView
         {
             var options = new OptionsWindow(Calendar) { Owner = this };
             options.ShowDialog();
+            // New cells refit themselves to the chosen text size on their first SizeChanged.
+            Calendar.RefreshCalendar();
             SaveOption();
         }
 
@@ -343,7 +351,11 @@ namespace CalendarView
 
         private void DayCell_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            if (e.ClickCount == 2 && sender is FrameworkElement { DataContext: CalendarDayViewModel day })
+            if (sender is not FrameworkElement { DataContext: CalendarDayViewModel day }) return;
+            // A click chooses the day Week and Day views open on; a double click adds an event.
+            if (e.ClickCount == 1)
+                Calendar.SelectedDate = day.Date;
+            else if (e.ClickCount == 2)
                 Calendar.AddEventCommand.Execute(day.Date);
         }
 
@@ -362,7 +374,8 @@ namespace CalendarView
 
         /// <summary>
         /// Reads the update feed ({"version", "url"}) and offers a newer version. True when one was
-        /// found, whether or not it was installed.
+        /// found, whether or not it was installed, and when a failed check has already shown its
+        /// error (so the caller does not report "up to date" as well).
         /// </summary>
         public static async Task<bool> CheckNewVersion(Window owner, bool silent, bool isManual)
         {
@@ -423,7 +436,7 @@ namespace CalendarView
                 DebugLogger.Log($"업데이트 확인 실패: {ex.Message}", LogLevel.Error);
                 if (!silent)
                     MessageBox.Show(owner, ex.Message, "업데이트 확인");
-                return false;
+                return !silent;
             }
         }
 
@@ -455,6 +468,22 @@ namespace CalendarView
             {
                 if (values.Length == 2 && values[0] is CalendarEvent ev && values[1] is CalendarDayViewModel day)
                     return day.GetEventColor(ev);
+                return Brushes.Transparent;
+            }
+
+            public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+                => throw new NotSupportedException();
+        }
+
+        private sealed class HighlightBrushMultiConverter : IMultiValueConverter
+        {
+            private static readonly Brush Highlight = new SolidColorBrush(Color.FromArgb(0x60, 0xFF, 0xD7, 0x00));
+
+            public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+            {
+                if (values.Length == 2 && values[0] is DateTime date && values[1] is DateTime highlighted
+                    && date.Date == highlighted.Date)
+                    return Highlight;
                 return Brushes.Transparent;
             }
 

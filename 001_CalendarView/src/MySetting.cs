@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Windows.Input;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
+using Common.Helpers.Enums;
 
 namespace CalendarView
 {
@@ -215,5 +216,8 @@ namespace CalendarView
 
         private bool _dimPastEvents = true;
         public bool DimPastEvents { get => _dimPastEvents; set => SetProperty(ref _dimPastEvents, value); }
+
+        private WeekStartDay _startDay = WeekStartDay.Sunday;
+        public WeekStartDay StartDay { get => _startDay; set => SetProperty(ref _startDay, value); }
     }
 }

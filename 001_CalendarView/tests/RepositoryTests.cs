@@ -1,3 +1,4 @@
+using CalendarView.Helpers;
 using CalendarView.Models;
 using CalendarView.Services.Google;
 
@@ -66,5 +67,18 @@ public class RepositoryTests
         Assert.Null(t.Accounts.GetActive());
         Assert.False(t.Events.HasAny());
         Assert.Empty(t.Calendars.GetAll());
+    }
+
+    [Fact]
+    public void Auto_sync_cooldown_is_zero_before_any_sync_then_the_rest_of_the_interval_after_the_latest()
+    {
+        using var t = new TestDatabase();
+        Assert.Equal(TimeSpan.Zero, SyncCooldownHelper.RemainingAfterLatestSync(t.SyncState, SyncCooldownHelper.AutoSyncIntervalMinutes));
+
+        t.SyncState.Upsert("old", "t1", DateTimeOffset.UtcNow.AddMinutes(-40).ToString("o"));
+        t.SyncState.Upsert("cal", "t2", DateTimeOffset.UtcNow.AddMinutes(-10).ToString("o"));
+
+        var remaining = SyncCooldownHelper.RemainingAfterLatestSync(t.SyncState, SyncCooldownHelper.AutoSyncIntervalMinutes);
+        Assert.InRange(remaining, TimeSpan.FromMinutes(19.5), TimeSpan.FromMinutes(20));
     }
 }

@@ -335,14 +335,11 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
         // This is a static event; Dispose detaches the handler.
         CalendarView.Services.LanguageService.LanguageChanged += OnLanguageChanged;
 
-        // Alarms start only when the first view has events. The list holds one clone per cell for
-        // a multi-day event.
+        // Alarms start whatever the first view holds; Refresh later swaps the list. The list holds
+        // one clone per cell for a multi-day event.
         var myList = Days.SelectMany(d => d.Events).ToList();
-        if (myList.Any())
-        {
-            AlarmService.Start(myList);
-            DebugLogger.Log($"알람 서비스 시작: {myList.Count}개의 일정 감시 중");
-        }
+        AlarmService.Start(myList);
+        DebugLogger.Log($"알람 서비스 시작: {myList.Count}개의 일정 감시 중");
 
         DebugLogger.Log("CalendarViewModel 생성 완료");
     }

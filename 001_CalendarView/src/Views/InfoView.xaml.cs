@@ -126,8 +126,8 @@ namespace CalendarView.Views
                 // Holding Shift while clicking marks the check as manual.
                 bool isManual = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
                 bool foundUpdate = await MainWindow.CheckNewVersion(window, false, isManual);
-                // Up to date is reported only when no update was found. With no host window,
-                // nothing is shown.
+                // Up to date is reported only when no update was found and no error was shown.
+                // With no host window, nothing is shown.
                 if (!foundUpdate)
                 {
                     MessageBox.Show("최신 버전입니다.", "업데이트 확인");

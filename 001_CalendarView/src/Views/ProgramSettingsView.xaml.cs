@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using Common.Helpers.Enums;
 using Drawing = System.Drawing;
 using Media = System.Windows.Media;
 using WinForms = System.Windows.Forms;
@@ -31,7 +32,18 @@ namespace CalendarView.Views
                 // The combo is resynced every time the panel becomes visible, because the current
                 // language can change while the panel is hidden.
                 if (IsVisible) SyncLanguageCombo();
+                // StartDay raises no PropertyChanged, so the box is read from it on each show.
+                if (IsVisible && DataContext is MainWindow mw)
+                    MondayStartCheckBox.IsChecked = mw.Calendar.StartDay == WeekStartDay.Monday;
             };
+        }
+
+        private void MondayStartCheckBox_Click(object sender, RoutedEventArgs e)
+        {
+            if (this.DataContext is not MainWindow mainWindow) return;
+            mainWindow.Calendar.ChangeStartDay(MondayStartCheckBox.IsChecked == true
+                ? WeekStartDay.Monday
+                : WeekStartDay.Sunday);
         }
 
         private void SyncLanguageCombo()

@@ -19,5 +19,8 @@ namespace CalendarView.Views
             Left = _owner.Left + _owner.Width - Width - 8;
             Top = _owner.Top + 8;
         }
+
+        // Closing the owner hides it to the tray (TrayHelper turns the close into a hide).
+        private void CloseButton_Click(object sender, RoutedEventArgs e) => _owner.Close();
     }
 }
