@@ -32,9 +32,6 @@ namespace CalendarView
 {
     public partial class MainWindow : Window
     {
-        // The current UI culture's names (ko-KR: 일 … 토), read again on each header update.
-        private static string[] DayNames => CultureInfo.CurrentUICulture.DateTimeFormat.AbbreviatedDayNames;
-
         /// <summary>An event chip's background: values are the event and its day cell.</summary>
         public static readonly IMultiValueConverter EventBrushConverter = new EventBrushMultiConverter();
 
@@ -125,7 +122,9 @@ namespace CalendarView
             Calendar.ShowLunar = s.ShowLunar;
             Calendar.DimPastEvents = s.DimPastEvents;
             Calendar.IsAutoStart = s.AutoStart;
-            Calendar.ChangeStartDay(s.StartDay);
+            // The view model starts on Sunday; rebuilding for the same day would only repeat the work.
+            if (s.StartDay != Calendar.StartDay)
+                Calendar.ChangeStartDay(s.StartDay);
         }
 
         public void SaveOption()
@@ -290,14 +289,16 @@ namespace CalendarView
 
         private void UpdateWeekdayHeader()
         {
+            // The current UI culture's names (ko-KR: 일 … 토); the getter copies the array, so once.
+            var dayNames = CultureInfo.CurrentUICulture.DateTimeFormat.AbbreviatedDayNames;
             if (Calendar.ViewMode == CalendarViewMode.Day)
             {
-                WeekdayHeader.ItemsSource = new[] { DayNames[(int)Calendar.SelectedDayOfWeek] };
+                WeekdayHeader.ItemsSource = new[] { dayNames[(int)Calendar.SelectedDayOfWeek] };
                 return;
             }
 
             int first = Calendar.StartDay == WeekStartDay.Monday ? 1 : 0;
-            WeekdayHeader.ItemsSource = Enumerable.Range(0, 7).Select(i => DayNames[(first + i) % 7]).ToArray();
+            WeekdayHeader.ItemsSource = Enumerable.Range(0, 7).Select(i => dayNames[(first + i) % 7]).ToArray();
         }
 
         private void ScrollSummaryToDate(DateTime date)
