@@ -18,6 +18,9 @@ public class RepositoryTests
             Recurrence = new List<string> { "RRULE:FREQ=WEEKLY;COUNT=6" }, IsMaster = true
         });
         t.Events.Upsert(new CalendarEvent { Id = "other", CalendarId = "cal", Title = "Lunch", Start = start, End = start.AddHours(1) });
+        // A batch save keeps the server's cancelled status, so that event stays out of the results.
+        var tomorrow = DateTime.Today.AddDays(1);
+        t.Events.SaveEvents(new[] { new CalendarEvent { Id = "gone", CalendarId = "cal", Title = "Standup (off)", Status = "cancelled", Start = tomorrow, End = tomorrow } });
 
         var found = t.Events.SearchByTitleOrDescription("STANDUP");
 

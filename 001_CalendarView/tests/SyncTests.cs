@@ -1,3 +1,4 @@
+using CalendarView.Helpers;
 using CalendarView.Models;
 using CalendarView.Services.Google;
 using Google;
@@ -77,13 +78,21 @@ public sealed class SyncTests : IDisposable
         dentist.Summary = "Dentist (moved)";
         await _server.Events.Update(dentist, Primary, "timed").ExecuteAsync();
         await _server.Events.Delete(Primary, "allday").ExecuteAsync();
+        // One occurrence of the series, stored locally only as its master, is cancelled.
+        var store = JObject.Parse(File.ReadAllText(_serverFile));
+        var change = (long)store["change"]! + 1;
+        store["change"] = change;
+        ((JArray)store["calendars"]![0]!["events"]!).Add(new JObject
+            { ["id"] = "series_20260101T000000Z", ["recurringEventId"] = "series", ["status"] = "cancelled", ["change"] = change });
+        File.WriteAllText(_serverFile, store.ToString());
         await _sync.SyncAllAsync();
 
         Assert.Equal("Dentist (moved)", _t.Events.GetEventById("timed")!.Title);
         Assert.Null(_t.Events.GetEventById("allday"));
+        Assert.NotNull(_t.Events.GetEventById("series"));
 
         // A calendar gone from the server goes locally with its events.
-        var store = JObject.Parse(File.ReadAllText(_serverFile));
+        store = JObject.Parse(File.ReadAllText(_serverFile));
         ((JArray)store["calendars"]!).RemoveAt(1);
         File.WriteAllText(_serverFile, store.ToString());
         await _sync.SyncAllAsync();
@@ -137,5 +146,44 @@ public sealed class SyncTests : IDisposable
         await _sync.ProcessQueueAsync();
         Assert.Empty(_t.SyncState.GetPendingTasks());
         Assert.Equal(new[] { "Lost" }, errors);
+    }
+
+    [Fact]
+    public async Task A_write_the_server_refuses_is_counted_and_dropped_so_later_tasks_go_through()
+    {
+        await _sync.SyncAllAsync();
+        var errors = new List<string>();
+        _sync.OnSyncError += (title, _) => errors.Add(title);
+        var start = DateTime.Today.AddHours(10);
+
+        // Team is a reader calendar: the server answers 403, which is no rate limit.
+        await _sync.InsertEventAsync(Team, new CalendarEvent { Title = "Refused", Start = start, End = start });   // try 1
+        await _sync.InsertEventAsync(Primary, new CalendarEvent { Title = "Next", Start = start, End = start });   // try 2, Next waits
+        await _sync.ProcessQueueAsync();                                                                        // try 3
+        Assert.Equal(2, _t.SyncState.GetPendingTasks().Count());
+
+        await _sync.ProcessQueueAsync();
+        Assert.Empty(_t.SyncState.GetPendingTasks());
+        Assert.Equal(new[] { "Refused" }, errors);
+    }
+
+    [Fact]
+    public async Task A_sync_cancelled_during_an_incremental_pass_is_reported_to_the_caller()
+    {
+        await _sync.SyncAllAsync();
+        using var cts = new CancellationTokenSource();
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler cancelOnIncremental = (_, e) =>
+        {
+            if (((LogEntry)e.NewItems![0]!).Message!.Contains("INCREMENTAL")) cts.Cancel();
+        };
+        DebugLogger.Logs.CollectionChanged += cancelOnIncremental;
+        try
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _sync.SyncAllAsync(cts.Token));
+        }
+        finally
+        {
+            DebugLogger.Logs.CollectionChanged -= cancelOnIncremental;
+        }
     }
 }

@@ -45,9 +45,15 @@ public class ViewModelTests
         Assert.True(day.HasMore);
         Assert.Equal(3, day.MoreCount);
 
+        day.UpdateVisibleItemCount(130, 1);   // smaller text, same height: (130 - 32) / 18 = 5 slots
+        Assert.Equal((5, 1), (day.VisibleEvents.Count(), day.MoreCount));
+
         day.UpdateVisibleItemCount(300, 3);   // room for every event
         Assert.Equal(6, day.VisibleEvents.Count());
         Assert.False(day.HasMore);
+
+        day.Events[1] = new CalendarEvent { Id = "t9", Title = "New", Start = DateTime.Today.AddHours(8), End = DateTime.Today.AddHours(9) };
+        Assert.Contains(day.VisibleEvents, e => e.Id == "t9");
     }
 
     [Fact]

@@ -68,7 +68,7 @@ public sealed class EventsResource
 
     public StandInRequest<Event> Insert(Event body, string calendarId) => new(() => _store.Use(true, f =>
     {
-        var calendar = Store.Calendar(f, calendarId);
+        var calendar = Store.Writable(f, calendarId);
         var e = Store.Copy<StoredEvent>(body ?? new Event());
         e.Id = Guid.NewGuid().ToString("N");
         e.Status = "confirmed";
@@ -79,7 +79,7 @@ public sealed class EventsResource
 
     public StandInRequest<Event> Update(Event body, string calendarId, string eventId) => new(() => _store.Use(true, f =>
     {
-        var calendar = Store.Calendar(f, calendarId);
+        var calendar = Store.Writable(f, calendarId);
         var old = Store.Live(calendar, eventId);
         var e = Store.Copy<StoredEvent>(body ?? new Event());
         e.Id = eventId;
@@ -92,7 +92,7 @@ public sealed class EventsResource
 
     public StandInRequest<string> Delete(string calendarId, string eventId) => new(() => _store.Use(true, f =>
     {
-        var e = Store.Live(Store.Calendar(f, calendarId), eventId);
+        var e = Store.Live(Store.Writable(f, calendarId), eventId);
         e.Status = "cancelled";
         Store.Touch(f, e);
         return "";

@@ -65,6 +65,15 @@ internal sealed class Store
     public static StoredCalendar Calendar(StoreFile file, string id) =>
         file.Calendars.FirstOrDefault(c => c.Id == id) ?? throw Error(HttpStatusCode.NotFound, $"Not Found: calendar {id}");
 
+    // Writes need more than read access, as on the real server (403 otherwise).
+    public static StoredCalendar Writable(StoreFile file, string id)
+    {
+        var calendar = Calendar(file, id);
+        if (calendar.AccessRole is "reader" or "freeBusyReader")
+            throw Error(HttpStatusCode.Forbidden, $"Forbidden: no write access to calendar {id}");
+        return calendar;
+    }
+
     // An event that exists and is not cancelled.
     public static StoredEvent Live(StoredCalendar calendar, string id) =>
         calendar.Events.FirstOrDefault(e => e.Id == id && e.Status != "cancelled")

@@ -328,7 +328,7 @@ FROM Events e
 JOIN Calendars c ON c.Id = e.CalendarId
 WHERE c.IsVisible = 1
   AND (e.Status IS NULL OR e.Status <> 'cancelled')
-  AND (e.Start < @to AND ( CASE WHEN e.IsAllDay = 1 THEN datetime(e.End, '+1 day')
+  AND (e.Start < @to AND ( CASE WHEN e.IsAllDay = 1 THEN strftime('%Y-%m-%dT%H:%M:%S.0000000Z', e.End, '+1 day')
       ELSE e.End
     END
   ) >= @from
@@ -336,8 +336,9 @@ WHERE c.IsVisible = 1
   AND e.IsMaster = 0
 ORDER BY e.Start;";
 
-            // All-day events get one extra day added to End before the test, and the test uses >=,
-            // so an event whose end touches @from still matches.
+            // All-day events get one extra day added to End before the test, written back in the
+            // stored "o" shape so the string comparison holds, and the test uses >=, so an event
+            // whose end touches @from still matches.
             cmd.Parameters.AddWithValue("@from", fromValue);
             cmd.Parameters.AddWithValue("@to", toValue);
 
@@ -441,8 +442,8 @@ ON CONFLICT(Id) DO UPDATE SET
                 cmd.Transaction = tx;
 
                 // INSERT OR REPLACE deletes any row with the same Id and inserts a fresh one.
-                // Status is always written as "confirmed", Updated as the save time, and RawJson
-                // as NULL, whatever the incoming event holds.
+                // Status keeps the incoming value ("confirmed" when it has none), Updated is the
+                // save time, and RawJson is NULL.
                 cmd.CommandText = @"INSERT OR REPLACE INTO Events
 (Id, CalendarId, Title, Start, End, IsAllDay, Updated, Status,
  EventColorId, Location, RemindersJson, Description, RawJson,
@@ -461,7 +462,7 @@ VALUES
                 cmd.Parameters.AddWithValue("@End", ev.End.ToUniversalTime().ToString("o"));
                 cmd.Parameters.AddWithValue("@IsAllDay", ev.IsAllDay ? 1 : 0);
                 cmd.Parameters.AddWithValue("@Updated", DateTime.Now.ToUniversalTime().ToString("o")); // 동기화 시간은 현재 시간 사용
-                cmd.Parameters.AddWithValue("@Status", "confirmed");
+                cmd.Parameters.AddWithValue("@Status", ev.Status ?? "confirmed");
 
                 // --- Null 가능 속성 처리 (Null-Safe) ---
                 cmd.Parameters.AddWithValue("@EventColorId", ev.EventColorId ?? (object)DBNull.Value);

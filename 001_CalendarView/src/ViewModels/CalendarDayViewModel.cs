@@ -116,8 +116,8 @@ namespace CalendarView.ViewModels
 
         public void UpdateVisibleItemCount(double availableHeight, double sizeLevel)
         {
-            // 1px 이상 높이 차이 또는 일정 수 변경 시에만 갱신
-            if (Math.Abs(_lastAvailableHeight - availableHeight) < 1.0 && _lastEventCount == Events.Count)
+            // 1px 이상 높이 차이, 글자 크기 단계 또는 일정 수 변경 시에만 갱신
+            if (Math.Abs(_lastAvailableHeight - availableHeight) < 1.0 && _lastSizeLevel == sizeLevel && _lastEventCount == Events.Count)
                 return;
 
             _lastAvailableHeight = availableHeight;
@@ -242,9 +242,11 @@ namespace CalendarView.ViewModels
         private void OnEventsChanged(object? s, NotifyCollectionChangedEventArgs e)
         {
             // Until a height has been measured there is nothing to fit against, so only the lists
-            // and the badge are rebuilt.
+            // and the badge are rebuilt. After that the refit always runs, since a replaced or
+            // moved event leaves the count unchanged.
             if (_lastAvailableHeight > 0)
             {
+                _lastEventCount = -1;
                 UpdateVisibleItemCount(_lastAvailableHeight, _lastSizeLevel);
             }
             else

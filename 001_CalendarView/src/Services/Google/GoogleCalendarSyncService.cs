@@ -30,7 +30,7 @@ namespace CalendarView.Services.Google
         private readonly IGoogleAccountRepository _accountRepo;
         private readonly System.Timers.Timer _queueTimer;
         private readonly System.Timers.Timer _writeBackoffTimer;
-        private bool _isProcessingQueue;
+        private int _isProcessingQueue;
         // 캘린더별 독립적인 동기화 범위 저장소
         private readonly string _boundsFilePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sync_bounds.json");
         private Dictionary<string, SyncBounds> _calendarBounds = new();
@@ -158,11 +158,9 @@ namespace CalendarView.Services.Google
 
         public async Task ProcessQueueAsync()
         {
-            // This is a plain flag, not a lock. It keeps the periodic timer, the backoff timer and
-            // the fire-and-forget calls after each local edit from running overlapping passes on
-            // the same thread.
-            if (_isProcessingQueue) return;
-            _isProcessingQueue = true;
+            // Taken atomically, so the periodic timer, the backoff timer (both on pool threads) and
+            // the fire-and-forget calls after each local edit never run overlapping passes.
+            if (Interlocked.Exchange(ref _isProcessingQueue, 1) == 1) return;
             try
             {
                 while (true) 
@@ -199,8 +197,9 @@ namespace CalendarView.Services.Google
                             break; 
                         }
                     }
-                    catch (GoogleApiException gex) when (gex.HttpStatusCode == System.Net.HttpStatusCode.Forbidden
-                        || gex.HttpStatusCode == System.Net.HttpStatusCode.TooManyRequests)
+                    catch (GoogleApiException gex) when (gex.HttpStatusCode == System.Net.HttpStatusCode.TooManyRequests
+                        || (gex.HttpStatusCode == System.Net.HttpStatusCode.Forbidden
+                            && gex.Error?.Errors?.Any(e => e.Reason is "rateLimitExceeded" or "userRateLimitExceeded") == true))
                     {
                         DebugLogger.Log("🚫 할당량 초과(Rate Limit). 쓰기 큐 짧은 간격 재시도 예약(재시도 카운트 유지).", LogLevel.Warning);
                         ScheduleWriteQueueBackoff(TimeSpan.FromSeconds(30));
@@ -221,15 +220,19 @@ namespace CalendarView.Services.Google
                     }
                     catch (Exception ex)
                     {
-                        DebugLogger.Log("☁️ 전송 지연(일시 오류, 카운트 유지): " + ex.Message, LogLevel.Warning);
-                        ScheduleWriteQueueBackoff(TimeSpan.FromMinutes(5));
-                        // Any other failure keeps the count and stops the pass, so queued
+                        // A request the server refuses (any other 4xx, e.g. 400 or a 403 that is no
+                        // rate limit) counts toward the three-attempt limit; other failures
+                        // (network, 5xx) keep the count. Either way the pass stops, so queued
                         // operations are never sent out of order.
+                        bool refused = ex is GoogleApiException { HttpStatusCode: >= HttpStatusCode.BadRequest and < HttpStatusCode.InternalServerError };
+                        if (refused) _syncRepo.IncrementRetry(task.Id);
+                        DebugLogger.Log((refused ? "⚠️ 서버 거부(재시도 카운트 증가): " : "☁️ 전송 지연(일시 오류, 카운트 유지): ") + ex.Message, LogLevel.Warning);
+                        ScheduleWriteQueueBackoff(TimeSpan.FromMinutes(5));
                         break;
                     }
                 }
             }
-            finally { _isProcessingQueue = false; }
+            finally { Volatile.Write(ref _isProcessingQueue, 0); }
         }
 
         private async Task<bool> ExecuteTaskAsync(SyncTask task)
@@ -391,7 +394,7 @@ namespace CalendarView.Services.Google
                 var bounds = GetBounds(calendarId);
                 await FullSyncCalendarAsync(calendarId, bounds.Min, bounds.Max, ct);
             }
-            catch (Exception ex) { DebugLogger.Log($"❌ [{calendarId}] 증분 동기화 에러: {ex.Message}", LogLevel.Error); }
+            catch (Exception ex) { DebugLogger.Log($"❌ [{calendarId}] 증분 동기화 에러: {ex.Message}", LogLevel.Error); throw; }
         }
 
         private void ApplyEvents(string calendarId, IList<Event>? items)
@@ -455,10 +458,10 @@ namespace CalendarView.Services.Google
             // 인스턴스 삭제 처리 후, 남은 유효 인스턴스가 있는지 확인하여 마스터 삭제 여부 결정
             foreach (var pId in parentIdsToDelete)
             {
-                // The master and its instances are removed only when no active instance is left;
-                // otherwise the master stays.
+                // The master and its instances are removed only when it had local instances and
+                // none is still active; a series stored only as its master keeps it.
                 int remainingInstances = _eventRepo.GetActiveInstanceCount(pId);
-                if (remainingInstances == 0)
+                if (remainingInstances == 0 && _eventRepo.GetEventsByMasterId(pId).Count > 0)
                 {
                     _eventRepo.Delete(pId);
                     _eventRepo.DeleteInstancesByMasterId(pId);
