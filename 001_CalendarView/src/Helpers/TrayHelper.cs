@@ -44,7 +44,7 @@ namespace CalendarView.Helpers
             _notifyIcon = new WinFormsNotifyIcon
             {
                 Icon = icon,
-                Text = "CalendarView",
+                Text = tooltip,
                 Visible = true
             };
 

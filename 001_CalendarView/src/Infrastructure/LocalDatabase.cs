@@ -44,7 +44,9 @@ namespace CalendarView.Infrastructure
             @"PRAGMA journal_mode=WAL;
 PRAGMA synchronous=NORMAL;
 PRAGMA foreign_keys=ON;";
-            cmd.ExecuteNonQuery();
+            // A failed PRAGMA (e.g. a locked file) leaves no open connection behind.
+            try { cmd.ExecuteNonQuery(); }
+            catch { conn.Dispose(); throw; }
 
             return conn;
         }

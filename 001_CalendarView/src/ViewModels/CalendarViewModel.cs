@@ -947,7 +947,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
         {
             CalendarTextColor =
                 CalendarTextColor.Color == Colors.White
-                ? new SolidColorBrush(Color.FromRgb(255, 255, 255))
+                ? new SolidColorBrush(Color.FromRgb(0, 0, 0))
                 : Brushes.White;
         });
 
@@ -1613,12 +1613,13 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
                     if (item.MultiDayType == MultiDayVisualType.Start)
                     {
                         // DisplayDuration is the number of cells from this day to the earlier of
-                        // the event's end and Saturday, using DayOfWeek with Sunday as 0. Example:
-                        // for an event from Wednesday to the next Tuesday, on Wednesday the
-                        // remaining count is 7 and 7 - 3 = 4, giving 4 cells (Wed–Sat). On Sunday
-                        // a new Start segment gets min(3, 7) = 3.
+                        // the event's end and the row's last day, using the row offset (0 for
+                        // the week's first day). Example, Sunday start: for an event from
+                        // Wednesday to the next Tuesday, on Wednesday the remaining count is 7
+                        // and 7 - 3 = 4, giving 4 cells (Wed–Sat). On Sunday a new Start segment
+                        // gets min(3, 7) = 3.
                         int totalRemainingDays = (item.End.Date - day.Date).Days + 1;
-                        int daysToEndOfWeek = 7 - (int)day.Date.DayOfWeek;
+                        int daysToEndOfWeek = 7 - GetOffset(day.Date.DayOfWeek);
                         item.DisplayDuration = Math.Min(totalRemainingDays, daysToEndOfWeek);
                     }
                     else
@@ -2140,11 +2141,11 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
 
     private MultiDayVisualType CalculateMultiDayType(CalendarEvent ev, DateTime day)
     {
-        // Sunday always starts a drawn segment and Saturday always ends one, so a bar broken at
-        // the row edge starts again on the next row. When both apply, Start wins, which makes a
-        // single-day event Start.
-        bool isStart = day.Date == ev.Start.Date || day.DayOfWeek == DayOfWeek.Sunday;
-        bool isEnd = day.Date == ev.End.Date || day.DayOfWeek == DayOfWeek.Saturday;
+        // The row's first day always starts a drawn segment and its last day always ends one, so
+        // a bar broken at the row edge starts again on the next row. When both apply, Start
+        // wins, which makes a single-day event Start.
+        bool isStart = day.Date == ev.Start.Date || GetOffset(day.DayOfWeek) == 0;
+        bool isEnd = day.Date == ev.End.Date || GetOffset(day.DayOfWeek) == 6;
 
         if (isStart) return MultiDayVisualType.Start;
         if (isEnd) return MultiDayVisualType.End;

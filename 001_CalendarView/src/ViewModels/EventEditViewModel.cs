@@ -224,6 +224,9 @@ namespace CalendarView.ViewModels
         }
 
         private int _selectedRecurrenceIndex = 0;
+        // The rules read from the database and the index they showed as.
+        private List<string>? _storedRecurrence;
+        private int _storedRecurrenceIndex;
         public int SelectedRecurrenceIndex
         {
             get => _selectedRecurrenceIndex;
@@ -324,8 +327,8 @@ namespace CalendarView.ViewModels
             }
         }
 
-        // 3. 언어가 바뀔 때마다 호출될 메서드 
-        private void OnLanguageChanged()
+        // 3. 언어가 바뀔 때마다 호출될 메서드 (창이 닫히면 EventEditWindow가 해제)
+        internal void OnLanguageChanged()
         {
             RebuildLocalizedOptions();
         }
@@ -612,12 +615,16 @@ namespace CalendarView.ViewModels
                 }
 
                 // 캘린더 이동 시에만 원본 삭제 (DB는 UPSERT가 알아서 처리함)
+                // The original goes only once the copy is queued, so a failed insert loses nothing.
                 if (_originalEvent.CalendarId != SelectedCalendar.Id)
                 {
-                    await _syncService.DeleteEventAsync(_originalEvent.CalendarId, finalId);
                     targetEvent.Id = null;
                     var insertedEvent = await _syncService.InsertEventAsync(SelectedCalendar.Id, targetEvent);
-                    if (insertedEvent != null) IsWorkCompleted = true;
+                    if (insertedEvent != null)
+                    {
+                        await _syncService.DeleteEventAsync(_originalEvent.CalendarId, finalId);
+                        IsWorkCompleted = true;
+                    }
                 }
                 else
                 {
@@ -768,6 +775,8 @@ namespace CalendarView.ViewModels
                 else if (rule.Contains("FREQ=WEEKLY")) SelectedRecurrenceIndex = 2;
                 else if (rule.Contains("FREQ=MONTHLY")) SelectedRecurrenceIndex = 3;
                 else if (rule.Contains("FREQ=YEARLY")) SelectedRecurrenceIndex = 4;
+                _storedRecurrence = rrules;
+                _storedRecurrenceIndex = SelectedRecurrenceIndex;
             }
         }
 
@@ -777,6 +786,10 @@ namespace CalendarView.ViewModels
             // StartDate's weekday; for example, a Wednesday start gives
             // "RRULE:FREQ=WEEKLY;BYDAY=WE".
             if (SelectedRecurrenceIndex <= 0) return null; // "반복 없음"
+            // While the frequency is unchanged the stored rules are kept whole, so an end date,
+            // count, interval or exception is not dropped by an edit of another field.
+            if (_storedRecurrence != null && SelectedRecurrenceIndex == _storedRecurrenceIndex)
+                return new List<string>(_storedRecurrence);
 
             // 요일 매핑 테이블 (DayOfWeek -> BYDAY 형식)
             var dayMap = new Dictionary<DayOfWeek, string>

@@ -14,6 +14,8 @@ namespace CalendarView.Views
 
             // VM 닫기 요청 시 창 닫기
             vm.RequestClose += () => Close();
+            // The language event is static: without this every closed editor stays alive on it.
+            Closed += (_, _) => Services.LanguageService.LanguageChanged -= vm.OnLanguageChanged;
 
             // 로드된 후 제목 TextBox에 포커스 (수정/조회 콤보 변경 시에는 포커스 이동 안 함)
             Loaded += (_, _) =>

@@ -249,13 +249,14 @@ namespace CalendarView.Views
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                // 사용자 이미지들의 캐시도 모두 삭제
+                // 사용자 이미지들과 캐시를 모두 삭제 (현재 적용된 배경은 단건 삭제처럼 유지)
                 foreach (string imgUrl in mainWindow.Calendar.CustomBackgrounds.ToList())
                 {
+                    if (imgUrl == mainWindow.Calendar.BackgroundImagePath) continue;
                     Helpers.BackgroundThumbnailCache.TryDeleteThumbnailForSource(imgUrl);
+                    mainWindow.Calendar.CustomBackgrounds.Remove(imgUrl);
                 }
 
-                mainWindow.Calendar.CustomBackgrounds.Clear();
                 mainWindow.Calendar.SelectedBackgroundImage = null;
                 
                 // 선택 해제
@@ -380,6 +381,9 @@ namespace CalendarView.Views
 
                 // 선택 상태를 초기화하여 제목이 중복 표시되거나 이전 이미지가 유지되는 현상 방지
                 CustomListBox.SelectedItem = null;
+                // As in OnRemoveCustomImageClick, a later Apply cannot set the removed path.
+                if (viewModel.Calendar.SelectedBackgroundImage == selectedCustomImage)
+                    viewModel.Calendar.SelectedBackgroundImage = null;
             }
         }
     }

@@ -237,16 +237,16 @@ namespace CalendarView.Services.Google
                     "  </div>" +
                     "  <script>" +
                     "    (function() {" +
-                    "      // 1. 커스텀 프로토콜 호출 (앱 활성화 시도)" +
+                    "      // 1. 커스텀 프로토콜 호출 (앱 활성화 시도)\n" +
                     "      var iframe = document.createElement('iframe');" +
                     "      iframe.style.display = 'none';" +
                     "      iframe.src = 'calendarview://auth-success';" +
                     "      document.body.appendChild(iframe);" +
                     "      " +
-                    "      // 2. 백업 이동 시도" +
+                    "      // 2. 백업 이동 시도\n" +
                     "      setTimeout(function() { window.location.href = 'calendarview://auth-success'; }, 500);" +
                     "      " +
-                    "      // 3. 브라우저 탭 타이틀 변경 (사용자 주의 환기)" +
+                    "      // 3. 브라우저 탭 타이틀 변경 (사용자 주의 환기)\n" +
                     "      document.title = '인증 완료 - 창을 닫아주세요';" +
                     "    })();" +
                     "  </script>" +
