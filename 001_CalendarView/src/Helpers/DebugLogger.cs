@@ -31,7 +31,7 @@ public class LogEntry
 /// </summary>
 public static class DebugLogger
 {
-    // ✅ [추가] 로그를 담는 컬렉션 (자동 UI 알림 지원)
+    // 로그를 담는 컬렉션 (자동 UI 알림 지원)
     public static ObservableCollection<LogEntry> Logs { get; } = new();
 
     public static void Log(

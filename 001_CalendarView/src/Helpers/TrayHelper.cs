@@ -1,4 +1,4 @@
-using CalendarView.Services; // [추가]
+using CalendarView.Services;
 using Microsoft.Toolkit.Uwp.Notifications;
 using System.Drawing;
 using System.Windows;
@@ -48,7 +48,6 @@ namespace CalendarView.Helpers
                 Visible = true
             };
 
-            // [수정] LocalizationManager 적용
             var loc = LocalizationManager.Instance;
 
             // Menu texts come from LocalizationManager and are replaced in OnLanguageChanged when
@@ -85,7 +84,7 @@ namespace CalendarView.Helpers
             };
         }
 
-        // [추가] 언어 변경 처리
+        // 언어 변경 처리
         private void OnLanguageChanged()
         {
             var loc = LocalizationManager.Instance;

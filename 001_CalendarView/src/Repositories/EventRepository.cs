@@ -23,7 +23,7 @@ namespace CalendarView.Repositories
         }
 
         // ==========================================
-        // 1. 기본 조회 (UI 렌더링용)
+        // 기본 조회 (UI 렌더링용)
         // ==========================================
 
         public IEnumerable<CalendarEvent> GetAll()
@@ -117,7 +117,7 @@ LIMIT @rawTake;";
                     list.Add(ReadEvent(r));
             }
 
-            // ✅ (b) 가상 인스턴스 생성 — 반복 마스터 일정을 ±5년 범위의 인스턴스로 펼친다.
+            // 가상 인스턴스 생성 — 반복 마스터 일정을 ±5년 범위의 인스턴스로 펼친다.
             //    같은 캘린더/시각의 실제 인스턴스가 이미 있으면 건너뛴다.
             var expandStart = DateTime.Now.AddYears(-5);
             var expandEnd = DateTime.Now.AddYears(5);
@@ -174,7 +174,7 @@ LIMIT @rawTake;";
                 }
             }
 
-            // ✅ (c) 제목+캘린더+시각 dedup — 같은 행사가 중복으로 들어온 경우
+            // 제목+캘린더+시각 dedup — 같은 행사가 중복으로 들어온 경우
             //    실제 인스턴스 > 가상 인스턴스 > 마스터 순으로 하나만 남긴다.
             var deduped = expanded
                 .GroupBy(e => (
@@ -185,7 +185,7 @@ LIMIT @rawTake;";
                 .Select(g => g.OrderBy(x => x.IsVirtual ? 1 : (x.IsMaster ? 2 : 0)).First())
                 .ToList();
 
-            // ✅ 최신→과거 순서 안정화:
+            // 최신→과거 순서 안정화:
             // 1) 선(先)일정(NOW 이전)을 최신순으로 뽑고
             // 2) 후(後)일정(NOW 이후)을 오름차순으로 뽑아
             // 3) 선(先)일정을 오름차순으로 정렬 + 후(後)일정 이어붙임
@@ -263,7 +263,7 @@ WHERE e.Id = @id";
             return r.Read() ? ReadEvent(r) : null;
         }
 
-        // 2. 특정 날짜(date)의 일정 (SQL 쿼리 최적화)
+        // 특정 날짜(date)의 일정 (SQL 쿼리 최적화)
         public IEnumerable<CalendarEvent> GetEventsByDate(DateTime date)
         {
             DateTime dayStart = date.Date;
@@ -304,14 +304,14 @@ WHERE c.IsVisible = 1
             while (r.Read())
                 yield return ReadEvent(r);
         }
-        //3. 모든 일정 가져조기 start to from
+        // start~end 범위의 모든 일정 가져오기
         public IEnumerable<CalendarEvent> GetEventsInRange(DateTime start, DateTime end)
         {
             using var conn = _db.OpenConnection();
             using var cmd = conn.CreateCommand();
 
 
-            // [3] 쿼리에 넘길 파라미터
+            // 쿼리에 넘길 파라미터
             string fromValue = start.Date.ToUniversalTime().ToString("o");
             // The upper bound is the midnight after the end date, so the whole end day is
             // included. For example, a range of the 1st to the 3rd gives a bound of the 4th at
@@ -348,7 +348,7 @@ ORDER BY e.Start;";
         }
 
         // ==========================================
-        // 2. 데이터 쓰기 (Write)
+        // 데이터 쓰기 (Write)
         // ==========================================
 
         // 특정 일정 하나만 저장 (또는 업데이트)
@@ -392,7 +392,7 @@ ON CONFLICT(Id) DO UPDATE SET
             cmd.Parameters.AddWithValue("@CalendarId", ev.CalendarId);
             cmd.Parameters.AddWithValue("@Title", ev.Title ?? (object)DBNull.Value);
 
-            // ✅ DateTime을 SQLite 인식 가능한 문자열 포맷으로 변환
+            // DateTime을 SQLite 인식 가능한 문자열 포맷으로 변환
             cmd.Parameters.AddWithValue("@Start", ev.Start.ToUniversalTime().ToString("o"));
             cmd.Parameters.AddWithValue("@End", ev.End.ToUniversalTime().ToString("o"));
 
@@ -413,7 +413,7 @@ ON CONFLICT(Id) DO UPDATE SET
 
             cmd.Parameters.AddWithValue("@Description", ev.Description ?? (object)DBNull.Value);
 
-            // ✅ Recurrence(List<string>)는 여러 항목이 들어올 수 있으므로
+            // Recurrence(List<string>)는 여러 항목이 들어올 수 있으므로
             //    ';'로 이어 붙여 raw 문자열로 유지해서 재파싱이 가능하게 한다.
             string? recurrenceJoined = ev.Recurrence != null && ev.Recurrence.Count > 0
                 ? string.Join(";", ev.Recurrence)
@@ -457,7 +457,7 @@ VALUES
                 cmd.Parameters.AddWithValue("@CalendarId", ev.CalendarId);
                 cmd.Parameters.AddWithValue("@Title", ev.Title ?? (object)DBNull.Value);
 
-                // ✅ DateTime을 SQLite 인식 가능한 문자열 포맷으로 변환
+                // DateTime을 SQLite 인식 가능한 문자열 포맷으로 변환
                 cmd.Parameters.AddWithValue("@Start", ev.Start.ToUniversalTime().ToString("o"));
                 cmd.Parameters.AddWithValue("@End", ev.End.ToUniversalTime().ToString("o"));
                 cmd.Parameters.AddWithValue("@IsAllDay", ev.IsAllDay ? 1 : 0);
@@ -599,7 +599,7 @@ WHERE Id = @masterId
             return Convert.ToInt32(cmd.ExecuteScalar());
         }
 
-        // ✅ ';' 로 이어 붙여 저장된 반복 규칙 문자열을 'RRULE:' / 'RDATE' / 'EXRULE:' / 'EXDATE:'
+        // ';' 로 이어 붙여 저장된 반복 규칙 문자열을 'RRULE:' / 'RDATE' / 'EXRULE:' / 'EXDATE:'
         //    경계에서 다시 나눠 각 iCal 컴포넌트 목록으로 복원한다.
         private static readonly Regex _icalSplit = new(
             @"(?<=.);(?=(?:RRULE:|RDATE|EXRULE:|EXDATE:))",
@@ -620,7 +620,7 @@ WHERE Id = @masterId
         /// </summary>
         private static CalendarEvent ReadEvent(SqliteDataReader r)
         {
-            // ✅ DateTime.Parse 사용하여 "yyyy-MM-dd HH:mm" 형식을 변환 시 오류 방지
+            // DateTime.Parse 사용하여 "yyyy-MM-dd HH:mm" 형식을 변환 시 오류 방지
             string? dbStart = r.IsDBNull(3) ? null : r.GetString(3);
             string? dbEnd = r.IsDBNull(4) ? null : r.GetString(4);
             string? dbStamp = r.IsDBNull(6) ? null : r.GetString(6);
@@ -631,7 +631,7 @@ WHERE Id = @masterId
                 CalendarId = r.GetString(1),
                 Title = r.IsDBNull(2) ? "(제목 없음)" : r.GetString(2),
 
-                // ✅ UTC로 저장된 문자열을 로컬 시간으로 변환
+                // UTC로 저장된 문자열을 로컬 시간으로 변환
                 Start = dbStart != null ? DateTime.Parse(dbStart).ToLocalTime() : DateTime.MinValue,
                 End = dbEnd != null ? DateTime.Parse(dbEnd).ToLocalTime() : DateTime.MinValue,
 
@@ -639,11 +639,11 @@ WHERE Id = @masterId
                 Updated = dbStamp != null ? DateTime.Parse(dbStamp).ToLocalTime() : default,
                 Status = r.IsDBNull(7) ? null : r.GetString(7),
 
-                // ✅ Null 처리 필요
+                // Null 처리 필요
                 EventColorId = r.IsDBNull(8) ? null : r.GetString(8),
                 Location = r.IsDBNull(9) ? null : r.GetString(9),
 
-                // ✅ JSON 문자열을 C# 객체로 역직렬화
+                // JSON 문자열을 C# 객체로 역직렬화
                 Reminders = r.IsDBNull(10)
                     ? null
                     : System.Text.Json.JsonSerializer.Deserialize<List<EventReminderItem>>(r.GetString(10)),
@@ -651,7 +651,7 @@ WHERE Id = @masterId
                 Description = r.IsDBNull(11) ? null : r.GetString(11)
             };
 
-            // ✅ 반복 규칙 관련 필드
+            // 반복 규칙 관련 필드
             if (!r.IsDBNull(12))
             {
                 // SQLite에는 전체 raw 반복 규칙 문자열로 저장돼 있다:
@@ -675,7 +675,7 @@ WHERE Id = @masterId
                 ev.IsMaster = r.GetInt32(14) == 1;
             }
 
-            // ✅ 투명도 및 가시성 (Transparency, Visibility)
+            // 투명도 및 가시성 (Transparency, Visibility)
             if (!r.IsDBNull(15))
             {
                 ev.Transparency = r.GetString(15);

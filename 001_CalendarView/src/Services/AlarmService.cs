@@ -37,7 +37,7 @@ namespace CalendarView.Services
             // A null or empty list skips the tick without work.
             if (_allEvents == null || !_allEvents.Any()) return;
 
-            // ⭐ [시간 체크] 초 단위를 내 버려 분 단위로 현재 시간을 고정
+            // 초 단위를 내 버려 분 단위로 현재 시간을 고정
             var now = DateTime.Now;
             // Seconds are dropped so each comparison below matches for the whole minute, not just
             // one tick.

@@ -11,13 +11,12 @@ namespace CalendarView.Services
     /// </summary>
     public static class ToastService
     {
-        // DTO 없이 파라미터로 받도록 수정 (또는 호출부에서 DTO 생성 가능)
         public static void ShowEventReminder(string title, string timeInfo, string remainingTime, string location = "", NotificationSoundOption soundOption = NotificationSoundOption.Default, string customSoundPath = "")
         {
-            // 1. 콘텐츠 구성 [v0.3.1]
+            // 콘텐츠 구성
             var builder = new ToastContentBuilder();
 
-            // [v0.3.4 Fix] Toast Sound Implementation
+            // Toast sound
             // Windows uses specific URIs for system sounds. "ms-winsoundevent:Notification.Default" is one.
             switch (soundOption)
             {
@@ -56,13 +55,13 @@ namespace CalendarView.Services
             builder.AddText(title + " (" + remainingTime + ")");
             builder.AddText(timeInfo ?? "");
 
-            // [NFR-05] 위치 정보 표시
+            // 위치 정보 표시
             if (!string.IsNullOrWhiteSpace(location))
             {
                 builder.AddText(location ?? "");
             }
 
-            // [v0.3.2] Snooze Input & Buttons
+            // Snooze input and buttons
             var loc = LocalizationManager.Instance;
             // Item ids are snooze minutes as strings. DefaultSelectionBoxItemId must match one of
             // them.
@@ -83,7 +82,7 @@ namespace CalendarView.Services
             })
             .AddButton(new ToastButtonDismiss(loc.Toast_Dismiss_Btn));
 
-            // [v0.4.0] Show toast using simple builder
+            // Show toast using simple builder
             builder.Show();
         }
     }

@@ -492,7 +492,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
         set { _isEditVisible = value; OnPropertyChanged(nameof(IsEditVisible)); }
     }
 
-    // [수정] 검색창 상태 (옵저버 패턴 적용)
+    // 검색창 상태
     private bool _isSearchVisible;
     public bool IsSearchVisible
     {
@@ -568,7 +568,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
-    // [수정] 요약 패널 표시 여부 (옵저버 패턴 + 저장)
+    // 요약 패널 표시 여부 (설정에 저장)
     private bool _isSummaryVisible = true;
     public bool IsSummaryVisible
     {
@@ -966,7 +966,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
     public ICommand ForceIncrementalSyncCommand { get; }
     public ICommand OpenWebCalendarCommand { get; }
 
-    // [추가] 검색 관련 커맨드
+    // 검색 관련 커맨드
     public ICommand SearchCommand { get; }
     public ICommand CloseSearchCommand { get; }
 
@@ -1526,7 +1526,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
             c => c.Id,
             c => c.IsPrimary ? "0" : "1_" + c.Summary);
 
-        // 1. [수정] 단일 이벤트는 모두 가져옴 (안전하게 IsMaster가 아닌 이벤트로 필터링)
+        // 1. 단일 이벤트는 모두 가져옴 (IsMaster가 아닌 이벤트로 필터링)
         var allDbEvents = _eventRepository.GetEventsInRange(periodStart, periodEnd)
                                           .Where(e => !e.IsMaster)
                                           .ToList();
@@ -1668,7 +1668,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
             IsMaster = source.IsMaster,
             Transparency = source.Transparency,
             Visibility = source.Visibility,
-            // 2026-01-13 수정: 리스트는 새로 생성하여 원본 훼손 방지
+            // 리스트는 새로 생성하여 원본 훼손 방지
             Recurrence = source.Recurrence != null ? new List<string>(source.Recurrence) : null
         };
     }
@@ -1728,7 +1728,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
                             DateTime rdateDate;
                             var rdateDateStr = dStr.Trim();
 
-                            // 2026-02-21: RDATE 파싱 - UTC(Z) 또는 로컬 시간 모두 처리
+                            // RDATE 파싱 - UTC(Z) 또는 로컬 시간 모두 처리
                             if (rdateDateStr.Contains("T"))
                             {
                                 // UTC 형식: 20251112T060000Z -> 로컬 시간으로 변환
@@ -1831,7 +1831,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
             // INTERVAL=0 is treated as 1, so the loop below always moves forward.
             if (interval <= 0) interval = 1;
 
-            // ✅ BYMONTHDAY 파싱 (예: BYMONTHDAY=6)
+            // BYMONTHDAY 파싱 (예: BYMONTHDAY=6)
             int? byMonthDay = null;
             var bymdMatch = System.Text.RegularExpressions.Regex.Match(rule, @"BYMONTHDAY=(\d+)");
             if (bymdMatch.Success)
@@ -1843,7 +1843,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
             bool isMonthly = rule.IndexOf("FREQ=MONTHLY", StringComparison.OrdinalIgnoreCase) >= 0;
             bool isYearly = rule.IndexOf("FREQ=YEARLY", StringComparison.OrdinalIgnoreCase) >= 0;
 
-            // ✅ 시작점 최적화(반복 1씩 증가 방지)
+            // 시작점 최적화(반복 1씩 증가 방지)
             var current = master.Start;
             // Only daily and weekly series jump ahead, and only by whole periods, so the series
             // keeps its phase. Example: a daily series from Jan 1 with INTERVAL=2 and rangeStart
@@ -2073,7 +2073,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
         int endOffset = (6 - GetOffset(lastDay.DayOfWeek));
         var endDate = lastDay.AddDays(endOffset);
 
-        // [수정] 레이어 겹침 방지 로직 (ZIndex 설정)
+        // 레이어 겹침 방지 로직 (ZIndex 설정)
         // 다음 주의 날짜가 이전 주의 날짜보다 작은 ZIndex를 갖도록 설정합니다.
         int zIndexBase = 1000;
 
@@ -2084,7 +2084,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
                 Date = currentDay,
                 IsCurrentMonth = (currentDay.Month == CurrentMonth.Month),
 
-                // [추가] 구글 캘린더처럼 아래 주의 버튼이 보이도록 ZIndex 감소
+                // 구글 캘린더처럼 아래 주의 버튼이 보이도록 ZIndex 감소
                 ZIndex = zIndexBase--
             };
 

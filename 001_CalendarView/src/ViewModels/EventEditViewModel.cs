@@ -25,7 +25,7 @@ namespace CalendarView.ViewModels
         public event Action? RequestClose;
         public ICommand SaveCommand { get; }
         public ICommand DeleteCommand { get; }
-        // 1. 커스텀 다이얼로그 제어 속성
+        // 커스텀 다이얼로그 제어 속성
         private bool _isDialogVisible;
         public bool IsDialogVisible
         {
@@ -50,7 +50,7 @@ namespace CalendarView.ViewModels
         public ICommand DialogNoCommand { get; }
         public ICommand DialogOkCommand { get; }
 
-        // 🌟 비동기 다이얼로그 제어를 위한 TaskCompletionSource 필드
+        // 비동기 다이얼로그 제어를 위한 TaskCompletionSource 필드
         private TaskCompletionSource<bool>? _dialogTcs;
 
 
@@ -80,7 +80,7 @@ namespace CalendarView.ViewModels
                 return false;
             }
         }
-        // 3. 제어용 편의 속성 
+        // 제어용 편의 속성
         public bool IsEditable => !IsReadOnly;
         public bool CanDelete => IsEditMode && IsEditable;
 
@@ -320,14 +320,14 @@ namespace CalendarView.ViewModels
             VisibilityOptions.Add(loc.Visibility_Public);
             VisibilityOptions.Add(loc.Visibility_Private);
 
-            // 3. 🌟 기존에 추가되어 있던 알림(Reminder)들의 번역도 강제로 새로고침!
+            // 3. 기존에 추가되어 있던 알림(Reminder)들의 번역도 새로고침
             foreach (var rem in Reminders)
             {
                 rem.RebuildLocalizedOptions();
             }
         }
 
-        // 3. 언어가 바뀔 때마다 호출될 메서드 (창이 닫히면 EventEditWindow가 해제)
+        // 언어가 바뀔 때마다 호출될 메서드 (창이 닫히면 EventEditWindow가 해제)
         internal void OnLanguageChanged()
         {
             RebuildLocalizedOptions();
@@ -376,7 +376,7 @@ namespace CalendarView.ViewModels
                 OnPropertyChanged(nameof(CanAddReminder));
             });
 
-            // 2. 커스텀 다이얼로그 버튼 커맨드 초기화
+            // 커스텀 다이얼로그 버튼 커맨드 초기화
             DialogYesCommand = new RelayCommand(() =>
             {
                 IsDialogVisible = false;
@@ -425,7 +425,7 @@ namespace CalendarView.ViewModels
                 // after the start so unchecking all-day shows a usable range.
                 EndTimeText = IsAllDay ? editEvent.Start.AddHours(1).ToString("tt h:mm") : editEvent.End.ToString("tt h:mm");
 
-                // ✨ Reminders 복원
+                // Reminders 복원
                 if (editEvent.Reminders != null)
                 {
                     foreach (var embedded in editEvent.Reminders)
@@ -438,9 +438,9 @@ namespace CalendarView.ViewModels
                 // setter rebuilds ColorOptions, so an earlier pick would point at discarded option
                 // objects.
                 SelectedColorOption = ColorOptions.FirstOrDefault(c => c.Id == editEvent.EventColorId)
-                                      ?? ColorOptions.FirstOrDefault(); // 🌟 기본색 폴백
+                                      ?? ColorOptions.FirstOrDefault(); // 기본색 폴백
 
-                // ✨ 반복 규칙 (DB RecurringEventId 포함 원점 추적)
+                // 반복 규칙 (DB RecurringEventId 포함 원점 추적)
                 SetRecurrenceFromDb(editEvent);
             }
             else
@@ -538,7 +538,7 @@ namespace CalendarView.ViewModels
                     Minutes = r.GetTotalMinutes()
                 }).ToList(),
 
-                // 🌟 4. 참석자 제외 추가 옵션 (구글 규격 변환)
+                // 4. 참석자 제외 추가 옵션 (구글 규격 변환)
                 // 투명도: "바쁨(opaque)" 또는 "한가함(transparent)"
                 Transparency = SelectedTransparencyIndex == 0 ? "transparent" : "opaque",
 
@@ -551,7 +551,7 @@ namespace CalendarView.ViewModels
                 },
                 Recurrence = GetRecurrenceRuleFromIndex(),
 
-                // ✨ 구글에서 지워진 앵커(RecurringEventId)가 DB에 남지 않도록 항상 동기화
+                // 구글에서 지워진 앵커(RecurringEventId)가 DB에 남지 않도록 항상 동기화
                 RecurringEventId = IsEditMode ? _originalEvent?.RecurringEventId : null,
 
             };
@@ -695,7 +695,7 @@ namespace CalendarView.ViewModels
             string origTransp = string.IsNullOrEmpty(original.Transparency) ? "opaque" : original.Transparency;
             if (currTransp != origTransp) return true;
 
-            // 3. 🌟 공개 상태(Visibility): "" 와 "default" 는 같은 값으로 취급
+            // 3. 공개 상태(Visibility): "" 와 "default" 는 같은 값으로 취급
             string currVis = string.IsNullOrEmpty(current.Visibility) ? "default" : current.Visibility;
             string origVis = string.IsNullOrEmpty(original.Visibility) ? "default" : original.Visibility;
             if (currVis != origVis) return true;
@@ -806,7 +806,7 @@ namespace CalendarView.ViewModels
             string rule = SelectedRecurrenceIndex switch
             {
                 1 => "RRULE:FREQ=DAILY",
-                // ✨ 시작일(StartDate)의 요일에 맞춰 BYDAY를 실시간 자동 생성
+                // 시작일(StartDate)의 요일에 맞춰 BYDAY를 실시간 자동 생성
                 2 => $"RRULE:FREQ=WEEKLY;BYDAY={dayMap[StartDate.DayOfWeek]}",
                 3 => "RRULE:FREQ=MONTHLY",
                 4 => "RRULE:FREQ=YEARLY",

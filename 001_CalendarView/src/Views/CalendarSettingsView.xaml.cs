@@ -12,7 +12,7 @@ namespace CalendarView.Views
         {
             InitializeComponent();
 
-            // ✅ 최초 진입 시 서비스 유무 상관없이 무조건 로그 출력
+            // 최초 진입 시 서비스 유무 상관없이 무조건 로그 출력
             DebugLogger.Log("[UI] CalendarSettingsView 초기화됨");
         }
 

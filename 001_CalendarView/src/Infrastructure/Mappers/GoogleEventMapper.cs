@@ -33,7 +33,7 @@ namespace CalendarView.Infrastructure.Mappers
                 end = end.AddDays(-1);
             }
 
-            // 🔥 [DEBUG] 반복 정보 확인
+            // 반복 정보 확인 (디버그 로그)
             if (googleEvent.Recurrence != null && googleEvent.Recurrence.Any())
             {
                 Helpers.DebugLogger.Log($"[Mapper] ID: {googleEvent.Summary}, 반복규칙 발견: {string.Join(";", googleEvent.Recurrence)}");
@@ -104,7 +104,7 @@ namespace CalendarView.Infrastructure.Mappers
             return null; // 변환 실패 시 null (구글 기본값 적용됨)
         }
 
-        // Event -> [Fix] 마스터 일정 수정 시 반복 규칙(RRULE) 날아감 방지
+        // CalendarEvent -> Event. 마스터 일정 수정 시 반복 규칙(RRULE)이 날아가지 않도록 그대로 보냄
         public static Event? ToGoogleEvent(CalendarEvent local)
         {
             if (local == null) return null;
@@ -112,7 +112,7 @@ namespace CalendarView.Infrastructure.Mappers
             // 만약 사용자가 "매주"라고 입력해서 이 리스트에 "RRULE:FREQ=WEEKLY"가 들어가 있다면 그대로 보냄.
             IList<string>? recurrenceList = local.Recurrence;
 
-            // ✅ [수정] instance 일정(_날짜 포함)인 경우 Recurrence를 보내지 않음 (400 에러 방지)
+            // instance 일정(_날짜 포함)인 경우 Recurrence를 보내지 않음 (400 에러 방지)
             if (!string.IsNullOrEmpty(local.Id) && local.Id.Contains("_") && !local.Id.StartsWith("TEMP"))
             {
                 // An id containing "_" is treated as a single occurrence, so no rule is sent for
@@ -127,11 +127,10 @@ namespace CalendarView.Infrastructure.Mappers
                 Location = local.Location,
                 ColorId = GetGoogleColorId(local.EventColorId),
 
-                // 🔥 [중요] 여기를 살려둬야 합니다!
                 // 로컬에서 만든 반복 규칙(List<string>)을 그대로 보냅니다.
                 Recurrence = recurrenceList,
 
-                // ✅ 아래 속성들 추가 (구글에서 누락되지 않도록)
+                // 구글에서 누락되지 않도록 기본값을 채워 보냄
                 Transparency = string.IsNullOrEmpty(local.Transparency) ? "opaque" : local.Transparency,
                 Visibility = string.IsNullOrEmpty(local.Visibility) ? "default" : local.Visibility
             };

@@ -28,7 +28,7 @@ namespace CalendarView.Services.Google
         }
 
         /// <summary>
-        /// TASK-009: OAuth 인증 성공 후 Account & Token 저장 로직
+        /// OAuth 인증 성공 후 Account & Token 저장 로직
         /// </summary>
         public void HandleOAuthSuccess(GoogleUserInfo userInfo, OAuthTokenResult tokenResult)
         {
@@ -78,7 +78,7 @@ namespace CalendarView.Services.Google
         }
 
         /// <summary>
-        /// FR-09: Google 연동 해제 로직
+        /// Google 연동 해제 로직
         /// </summary>
         public void Disconnect()
         {
@@ -97,7 +97,7 @@ namespace CalendarView.Services.Google
                 catch { }
             }
 
-            // 3. 로컬 DB의 Google 관련 이벤트/캘린더 삭제 (NFR-10 준수)
+            // 3. 로컬 DB의 Google 관련 이벤트/캘린더 삭제
             _eventRepo.DeleteAll(); // 모든 이벤트를 Google 전용으로 사용하므로 삭제
             // Deletes every stored event and calendar, not just those of one account.
             _calRepo.DeleteAll();

@@ -134,7 +134,7 @@ namespace CalendarView.Services.Google
                 LocalizationManager.Instance.Msg_GoogleScopeIncomplete_Body);
         }
 
-        // 4. 자동 연결 시도
+        // 자동 연결 시도
         public static async Task<CalendarService?> TryCreateAsync(
             IGoogleAccountRepository accountRepo, 
             ICalendarRepository calRepo)
@@ -156,7 +156,7 @@ namespace CalendarView.Services.Google
             }
         }
 
-        // 5. 수동 연결
+        // 수동 연결
         public static async Task<CalendarService?> ConnectAsync(
             IGoogleAccountRepository accountRepo, 
             ICalendarRepository calRepo)
@@ -197,7 +197,7 @@ namespace CalendarView.Services.Google
             }
         }
 
-        // 6. 내부 구현
+        // 내부 구현
         private static async Task<CalendarService?> CreateInternalAsync(
             IGoogleAccountRepository accountRepo,
             ICalendarRepository calRepo)
