@@ -177,7 +177,7 @@ namespace CalendarView.ViewModels
 
             // 고정 레인 배정: 표시 범위 밖 레인(미배정 -1 포함)은 숨김(+N)으로 집계
             var map = new CalendarEvent[maxLanesToShow];
-            int hiddenAllDaysCount = 0;
+            int hiddenCount = 0;
             int maxAssignedLane = -1;
 
             foreach (var ev in allDayEvents)
@@ -191,7 +191,7 @@ namespace CalendarView.ViewModels
                 }
                 else
                 {
-                    hiddenAllDaysCount++;
+                    hiddenCount++;
                 }
             }
 
@@ -219,13 +219,13 @@ namespace CalendarView.ViewModels
 
             // The badge counts all-day events with no lane or an out-of-range lane, plus timed
             // events that got no slot.
-            hiddenAllDaysCount += (timedEvents.Count - timedIdx);
+            hiddenCount += (timedEvents.Count - timedIdx);
             // Phantom items stay in the visible list and use a slot. Only unfilled slots are
             // dropped.
             var finalVisible = map.Where(x => x != null).ToList();
 
             _visibleEventsCache = finalVisible;
-            _moreCount = hiddenAllDaysCount;
+            _moreCount = hiddenCount;
             _lastEventCount = Events.Count;
             NotifyUI();
         }

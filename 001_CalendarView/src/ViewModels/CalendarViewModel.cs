@@ -337,9 +337,9 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
 
         // Alarms start whatever the first view holds; Refresh later swaps the list. The list holds
         // one clone per cell for a multi-day event.
-        var myList = Days.SelectMany(d => d.Events).ToList();
-        AlarmService.Start(myList);
-        DebugLogger.Log($"알람 서비스 시작: {myList.Count}개의 일정 감시 중");
+        var alarmEvents = Days.SelectMany(d => d.Events).ToList();
+        AlarmService.Start(alarmEvents);
+        DebugLogger.Log($"알람 서비스 시작: {alarmEvents.Count}개의 일정 감시 중");
 
         DebugLogger.Log("CalendarViewModel 생성 완료");
     }
@@ -514,11 +514,11 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
     }
 
 
-    private double _eventFontSize = 3;
+    private double _eventTextSizeLevel = 3;
     public double EventTextSizeLevel
     {
-        get => _eventFontSize;
-        set { _eventFontSize = value; OnPropertyChanged(nameof(EventTextSizeLevel)); }
+        get => _eventTextSizeLevel;
+        set { _eventTextSizeLevel = value; OnPropertyChanged(nameof(EventTextSizeLevel)); }
     }
 
     private double _totalViewFontSizeLevel = 3;
@@ -1274,12 +1274,12 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
         if (activeAccount != null)
         {
             var syncState = _syncStateRepo.Get(activeAccount.Email);
-            // Item2 of the active account's state is read as the last sync time. Within 1 minute
+            // The active account's LastSyncIso is read as the last sync time. Within 1 minute
             // of it, a countdown modal is shown and no sync runs. If the value is missing or
             // cannot be parsed, the check is skipped.
-            if (!string.IsNullOrEmpty(syncState.Item2))
+            if (!string.IsNullOrEmpty(syncState.LastSyncIso))
             {
-                if (DateTime.TryParse(syncState.Item2, out var lastSyncUtc))
+                if (DateTime.TryParse(syncState.LastSyncIso, out var lastSyncUtc))
                 {
                     var lastSyncLocal = lastSyncUtc.ToLocalTime();
                     if ((DateTime.Now - lastSyncLocal).TotalMinutes < 1)
@@ -1440,7 +1440,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
         if (account != null)
         {
             var syncState = _syncStateRepo.Get(account.Email);
-            var lastSyncStr = syncState.Item2;
+            var lastSyncStr = syncState.LastSyncIso;
             if (!string.IsNullOrEmpty(lastSyncStr))
             {
                 if (DateTime.TryParse(
@@ -1678,11 +1678,11 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
     System.DateTime rangeStart,
     System.DateTime rangeEnd)
     {
-        var releaseTests = new List<CalendarView.Models.CalendarEvent>();
+        var instances = new List<CalendarView.Models.CalendarEvent>();
         // A master without recurrence lines expands to nothing.
         if (master.Recurrence == null || !master.Recurrence.Any())
         {
-            return releaseTests;
+            return instances;
         }
 
         // 마스터 일정의 원래 지속 시간
@@ -1767,7 +1767,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
                             {
                                 if (processedDates.Add(instanceStart.Date))
                                 {
-                                    releaseTests.Add(CreateVirtualInstance(master, instanceStart, duration));
+                                    instances.Add(CreateVirtualInstance(master, instanceStart, duration));
                                     DebugLogger.Log($"[가상 일정 생성 - RDATE] {master.Title} -> {instanceStart:yyyy-MM-dd}");
                                 }
                             }
@@ -1874,7 +1874,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
                 {
                     if (processedDates.Add(current.Date))
                     {
-                        releaseTests.Add(CreateVirtualInstance(master, current, duration));
+                        instances.Add(CreateVirtualInstance(master, current, duration));
                     }
                 }
 
@@ -1913,7 +1913,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
                 }
             }
         }
-        return releaseTests;
+        return instances;
     }
 
     private CalendarView.Models.CalendarEvent CreateVirtualInstance(

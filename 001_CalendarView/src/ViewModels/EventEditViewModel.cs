@@ -428,8 +428,8 @@ namespace CalendarView.ViewModels
                 // Reminders 복원
                 if (editEvent.Reminders != null)
                 {
-                    foreach (var embedded in editEvent.Reminders)
-                        Reminders.Add(ReminderItemViewModel.FromMinutes(embedded.Method, embedded.Minutes, RemoveReminderCommand, IsAllDay));
+                    foreach (var reminder in editEvent.Reminders)
+                        Reminders.Add(ReminderItemViewModel.FromMinutes(reminder.Method, reminder.Minutes, RemoveReminderCommand, IsAllDay));
                 }
 
                 var cal = Calendars.FirstOrDefault(c => c.Id == editEvent.CalendarId);

@@ -96,10 +96,10 @@ namespace CalendarView.Views
 
             // Location can be empty when the app is published as a single file, so this candidate
             // is then skipped.
-            string execDir = Assembly.GetExecutingAssembly().Location;
-            if (!string.IsNullOrEmpty(execDir))
+            string assemblyPath = Assembly.GetExecutingAssembly().Location;
+            if (!string.IsNullOrEmpty(assemblyPath))
             {
-                string? execFolder = Path.GetDirectoryName(execDir);
+                string? execFolder = Path.GetDirectoryName(assemblyPath);
                 if (!string.IsNullOrEmpty(execFolder))
                 {
                     candidates.Add(execFolder);

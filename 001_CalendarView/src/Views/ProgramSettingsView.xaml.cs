@@ -250,11 +250,11 @@ namespace CalendarView.Views
                 MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 // 사용자 이미지들과 캐시를 모두 삭제 (현재 적용된 배경은 단건 삭제처럼 유지)
-                foreach (string imgUrl in mainWindow.Calendar.CustomBackgrounds.ToList())
+                foreach (string imagePath in mainWindow.Calendar.CustomBackgrounds.ToList())
                 {
-                    if (imgUrl == mainWindow.Calendar.BackgroundImagePath) continue;
-                    Helpers.BackgroundThumbnailCache.TryDeleteThumbnailForSource(imgUrl);
-                    mainWindow.Calendar.CustomBackgrounds.Remove(imgUrl);
+                    if (imagePath == mainWindow.Calendar.BackgroundImagePath) continue;
+                    Helpers.BackgroundThumbnailCache.TryDeleteThumbnailForSource(imagePath);
+                    mainWindow.Calendar.CustomBackgrounds.Remove(imagePath);
                 }
 
                 mainWindow.Calendar.SelectedBackgroundImage = null;

@@ -109,10 +109,10 @@ namespace CalendarView.Services.Google
                 {
                     activeGoogleIds.Add(gcal.Id);
                     // Only the primary calendar is tied to the active account's display name.
-                    string? accountId = (gcal.Primary == true && activeAccount != null) ? activeAccount.DisplayName : null;
+                    string? customName = (gcal.Primary == true && activeAccount != null) ? activeAccount.DisplayName : null;
                     DebugLogger.Log($"📅 캘린더 발견: {gcal.Summary} (ID: {gcal.Id})");
                     // Any access role other than "owner" marks the calendar as shared.
-                    _calRepo.Upsert(gcal.Id, gcal.Summary, accountId, gcal.ColorId, gcal.AccessRole, gcal.Primary ?? false, isShared: (gcal.AccessRole != "owner"), true);
+                    _calRepo.Upsert(gcal.Id, gcal.Summary, customName, gcal.ColorId, gcal.AccessRole, gcal.Primary ?? false, isShared: (gcal.AccessRole != "owner"), true);
                 }
 
                 var localCals = _calRepo.GetAll().ToList();
