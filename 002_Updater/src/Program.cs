@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Linq;
 
 namespace Updater
 {
@@ -8,11 +7,11 @@ namespace Updater
     {
         static int Main(string[] args)
         {
-            Console.WriteLine(String.Format("{0}", args.Count()));
+            Console.WriteLine(args.Length);
 
             // Four arguments are expected: mode, installer path, application path and application
             // arguments; fewer returns -1.
-            if (args.Count() >= 4)
+            if (args.Length >= 4)
             {
                 Console.WriteLine(args[0]);
                 if (args[0].Equals("appupdate"))

@@ -40,10 +40,9 @@ namespace CalendarView.Helpers
         {
             _window = window ?? throw new ArgumentNullException(nameof(window));
 
-            var icon = System.Drawing.SystemIcons.Application;
             _notifyIcon = new WinFormsNotifyIcon
             {
-                Icon = icon,
+                Icon = SystemIcons.Application,
                 Text = tooltip,
                 Visible = true
             };
@@ -71,7 +70,7 @@ namespace CalendarView.Helpers
 
             // Unless exiting, the close is cancelled and the window is hidden, so the process
             // keeps running in the tray.
-            _window.Closing += async (s, e) =>
+            _window.Closing += (s, e) =>
             {
                 if (!_isExit)
                 {

@@ -49,8 +49,6 @@ namespace CalendarView.Services
             // buttons added below.
             builder.Content.Scenario = ToastScenario.Reminder;
 
-            string googleLogoPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CalenView_Icon_v1.png");
-
             // For example, "Standup" and "10 min" give "Standup (10 min)".
             builder.AddText(title + " (" + remainingTime + ")");
             builder.AddText(timeInfo ?? "");

@@ -222,9 +222,7 @@ namespace CalendarView.ViewModels
             hiddenCount += (timedEvents.Count - timedIdx);
             // Phantom items stay in the visible list and use a slot. Only unfilled slots are
             // dropped.
-            var finalVisible = map.Where(x => x != null).ToList();
-
-            _visibleEventsCache = finalVisible;
+            _visibleEventsCache = map.Where(x => x != null).ToList();
             _moreCount = hiddenCount;
             _lastEventCount = Events.Count;
             NotifyUI();

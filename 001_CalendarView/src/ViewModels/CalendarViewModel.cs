@@ -248,8 +248,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
         EditEventCommand = new RelayCommand<CalendarEvent>(ev =>
         {
             if (ev == null) return;
-            CalendarEvent targetEvent = ev;
-            OpenEditWindow(targetEvent, null);
+            OpenEditWindow(ev, null);
         });
         OpenWebCalendarCommand = new RelayCommand(() =>
         {
@@ -1187,7 +1186,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
                 byte r = pixelData[i + 2];
 
                 // 인간의 시각 특성을 반영한 밝기 공식
-                totalBrightness += (long)((0.299 * r + 0.587 * g + 0.114 * b));
+                totalBrightness += (long)(0.299 * r + 0.587 * g + 0.114 * b);
             }
 
             // The average lies in 0–255. Below 180 counts as dark, so a mid-gray of 128 gets white
@@ -2374,10 +2373,9 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
         // 캘린더별로 현재 위치까지 동기화 범위 확장 요청
         foreach (var calendar in _calendarRepository.GetAll())
         {
-            var calendarId = calendar.Id;
             // One expansion request per calendar is started. Results and errors are not awaited
             // here.
-            _ = _syncService.CheckAndExpandSyncRangeAsync(calendarId, currentFocus, CancellationToken.None);
+            _ = _syncService.CheckAndExpandSyncRangeAsync(calendar.Id, currentFocus, CancellationToken.None);
         }
     }
 

@@ -182,15 +182,15 @@ namespace CalendarView.ViewModels
             {
                 if (isStartChanged)
                 {
-                    var newEnd = start.AddHours(0); // 시작을 뒤로 밀었으면, 종료도 시작 시각으로
-                    EndDate = newEnd.Date;
-                    EndTimeText = newEnd.ToString("tt h:mm");
+                    // 시작을 뒤로 밀었으면, 종료도 시작 시각으로
+                    EndDate = start.Date;
+                    EndTimeText = start.ToString("tt h:mm");
                 }
                 else
                 {
-                    var newStart = end.AddHours(0); // 종료를 앞으로 당겼으면, 시작도 종료 시각으로
-                    StartDate = newStart.Date;
-                    StartTimeText = newStart.ToString("tt h:mm");
+                    // 종료를 앞으로 당겼으면, 시작도 종료 시각으로
+                    StartDate = end.Date;
+                    StartTimeText = end.ToString("tt h:mm");
                 }
             }
             _isAdjustingTime = false;

@@ -165,10 +165,9 @@ namespace CalendarView.Views
             // lists scroll the whole panel instead.
             e.Handled = true;
 
-            double offsetDelta = e.Delta;
             // A positive Delta means the wheel moved up. For example, an offset of 300 with a
             // Delta of 120 becomes 180, and the result is then clamped to 0..ScrollableHeight.
-            double newOffset = RootScrollViewer.VerticalOffset - offsetDelta;
+            double newOffset = RootScrollViewer.VerticalOffset - e.Delta;
 
             newOffset = Math.Max(0, Math.Min(newOffset, RootScrollViewer.ScrollableHeight));
             RootScrollViewer.ScrollToVerticalOffset(newOffset);

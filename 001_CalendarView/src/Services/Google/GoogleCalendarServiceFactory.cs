@@ -223,8 +223,6 @@ namespace CalendarView.Services.Google
 
             using (var stream = ClientSecretProvider.GetSecretStream())
             {
-                UserCredential credential;
-
                 var codeReceiver = new LocalServerCodeReceiver(
                     "<html><head><meta charset='utf-8'><title>인증 완료</title></head><body style='font-family: -apple-system, sans-serif; text-align: center; padding-top: 100px; background-color: #f3f4f6; color: #1f2937;'>" +
                     "  <div style='display: inline-block; background: white; padding: 40px; border-radius: 16px; box-shadow: 0 10px 15px -3px rgba(0,0,0,0.1); max-width: 400px;'>" +
@@ -255,7 +253,7 @@ namespace CalendarView.Services.Google
 
                 // With CancellationToken.None the wait for the browser cannot be cancelled from
                 // here.
-                credential = await GoogleWebAuthorizationBroker.AuthorizeAsync(
+                var credential = await GoogleWebAuthorizationBroker.AuthorizeAsync(
                     GoogleClientSecrets
                         .FromStream(stream)
                         .Secrets,
