@@ -68,7 +68,7 @@ namespace CalendarView.Repositories
         {
             using var conn = _db.OpenConnection();
             using var cmd = conn.CreateCommand();
-            // CalendarId가 PRIMARY KEY라고 가정(대부분 이렇게 쓰는 경우가 많음)
+            // CalendarId가 PRIMARY KEY이므로 같은 캘린더의 행은 ON CONFLICT로 갱신
             cmd.CommandText = @"INSERT INTO SyncState (CalendarId, SyncToken, LastSync)
 VALUES (@id, @token, @last)
 ON CONFLICT(CalendarId) DO UPDATE SET

@@ -580,7 +580,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
-    /// <summary>진행 중·다가오는 일정만(오늘 이후 종료). false면 과거(종료가 오늘 이전) 일정까지 포함.</summary>
+    /// <summary>true면 지난 일정(종료가 오늘 이전)까지 포함. false면 진행 중·다가오는 일정만(오늘 이후 종료).</summary>
     private bool _summaryShowPastEvents = true;
 
     public ICommand ToggleSummaryCommand => new RelayCommand(() => IsSummaryVisible = !IsSummaryVisible);
@@ -984,7 +984,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
 
     private double _summaryPanelWidth = 300;
 
-    /// <summary>画面位置・サイズは GlobalHelper（setting）と DB に保存。</summary>
+    /// <summary>요약 패널 폭. 바뀔 때마다 GlobalHelper(setting)에 저장합니다.</summary>
     public double SummaryPanelWidth
     {
         get => _summaryPanelWidth;
@@ -1002,7 +1002,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
-    /// <summary>読み込み直後など、画面の外に保存されていた幅を範囲内に直す（保存しない）。</summary>
+    /// <summary>불러온 직후 등, 범위를 벗어나 저장돼 있던 폭을 범위 안으로 맞춥니다(저장하지 않음).</summary>
     public static double ClampSummaryPanelWidth(double w)
     {
         // NaN, zero or a negative width falls back to 300. The result is neither rounded nor
@@ -1015,7 +1015,7 @@ public class CalendarViewModel : INotifyPropertyChanged, IDisposable
 
     #region [ 요약 패널 일정 표시 범위(미래만 / 과거 포함) ]
 
-    /// <summary>終了日が今日以降（進行中・これから）のみ。<see langword="false"/> のとき終了が今日より前の行も含める。</summary>
+    /// <summary><see langword="true"/>면 종료가 오늘 이전인 지난 일정도 포함하고, <see langword="false"/>면 진행 중·다가오는 일정(오늘 이후 종료)만 보입니다.</summary>
     public bool SummaryShowPastEvents
     {
         get => _summaryShowPastEvents;
