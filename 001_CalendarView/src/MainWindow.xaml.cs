@@ -428,7 +428,7 @@ namespace CalendarView
 
                 // Shutting down is a real exit, not a move to the tray.
                 if (Application.Current.MainWindow is MainWindow main)
-                    main._trayHelper._isExit = true;
+                    main._trayHelper.IsExit = true;
                 Application.Current.Shutdown();
                 return true;
             }

@@ -34,7 +34,7 @@ namespace CalendarView.Helpers
         /// <summary>
         /// Set only by the Exit menu item. The Closing handler and the hide toast both check it.
         /// </summary>
-        public bool _isExit = false;
+        public bool IsExit = false;
 
         public TrayHelper(Window window, string tooltip = "CalendarView")
         {
@@ -72,7 +72,7 @@ namespace CalendarView.Helpers
             // keeps running in the tray.
             _window.Closing += (s, e) =>
             {
-                if (!_isExit)
+                if (!IsExit)
                 {
                     e.Cancel = true;
                     HideMainWindow();
@@ -100,7 +100,7 @@ namespace CalendarView.Helpers
             _window.Hide();
             _notifyIcon.Visible = true;
 
-            if (!_isExit)
+            if (!IsExit)
             {
                 ShowTrayMoveToast();
             }
@@ -163,7 +163,7 @@ namespace CalendarView.Helpers
         {
             // Must be set before Shutdown so the Closing handler no longer cancels or hides the
             // window.
-            _isExit = true;
+            IsExit = true;
             _notifyIcon.Visible = false;
             _notifyIcon.Dispose();
             WpfApp.Current.Shutdown();
